@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Tesseract;
+using ImageFormat = System.Drawing.Imaging.ImageFormat;
 
 static class CaptureServices {
     internal static void Open(string action, Bitmap image, Rectangle region) {

@@ -25,7 +25,11 @@ internal static class PasteApp
     /// Including the user SID and session id keeps the mutex and pipe apart for each user and each
     /// logon session on the same machine.
     /// </summary>
-    internal static readonly string InstanceName = "VellatoDesktopCapture_" + WindowsIdentity.GetCurrent().User.Value + "_" + Process.GetCurrentProcess().SessionId;
+    internal static readonly string InstanceName = "VellatoDesktopCapture_" + UserKey() + "_" + Process.GetCurrentProcess().SessionId;
+    /// <summary>
+    /// The user's SID, or the user name where the runtime has no Windows identity (Mono).
+    /// </summary>
+    private static string UserKey() { try { return WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { return Environment.UserName; } }
     internal static Host host;
     internal static bool allHidden, testing;
     internal static int screenCaptureCount;
@@ -52,6 +56,9 @@ internal static class PasteApp
         {
             // An update exit sent when no instance is running has nothing to stop, so the new
             // process just quits.
+            // A Unix runtime keeps a named mutex inside one process, so there a running instance is found
+            // through its pipe, which then receives this launch's arguments.
+            if (first && Environment.OSVersion.Platform == PlatformID.Unix) try { using (NamedPipeClientStream p = new NamedPipeClientStream(".", InstanceName, PipeDirection.Out)) { p.Connect(300); using (StreamWriter w = new StreamWriter(p)) w.WriteLine(string.Join("|", args)); } return; } catch (TimeoutException) { }
             if (first && IsUpdateExit(args)) return;
             // A later launch forwards its arguments joined by '|' and exits; if the first instance
             // has not opened its pipe within 3 seconds the user is told to retry.
@@ -69,9 +76,12 @@ internal static class PasteApp
                         try
                         {
                             // Inherited rules are dropped and only the current user gets access,
-                            // so other accounts cannot connect to the pipe.
-                            PipeSecurity security=new PipeSecurity(); security.SetAccessRuleProtection(true,false); security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User,PipeAccessRights.FullControl,AccessControlType.Allow));
-                            using (NamedPipeServerStream s=new NamedPipeServerStream(InstanceName,PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.None,4096,4096,security))
+                            // so other accounts cannot connect to the pipe. A runtime without pipe ACLs
+                            // (Mono) gets the pipe without one.
+                            NamedPipeServerStream s; try { PipeSecurity security=new PipeSecurity(); security.SetAccessRuleProtection(true,false); security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User,PipeAccessRights.FullControl,AccessControlType.Allow));
+                            s=new NamedPipeServerStream(InstanceName,PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.None,4096,4096,security); }
+                            catch (Exception missing) when (missing is NotImplementedException || missing is PlatformNotSupportedException) { s=new NamedPipeServerStream(InstanceName,PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.None,4096,4096); }
+                            using (s)
                             {
                                 s.WaitForConnection();
                                 using (StreamReader r=new StreamReader(s, Encoding.UTF8, false, 1024, true))
