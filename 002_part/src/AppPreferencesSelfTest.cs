@@ -63,7 +63,7 @@ internal static class AppPreferencesSelfTest {
         using (var bitmap = new Bitmap(box.Width, box.Height)) { box.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size)); bitmap.Save(Path.Combine(root,"app-settings-ui.png")); }
         box.Close();
       }
-      check(AppSettingsWindow.OfficialUrl("downloads")=="https://www.valdeza.com/downloads", "Update entry opens the official downloads page, not an unverified updater");
+      check(AppSettingsWindow.OfficialUrl("downloads")=="https://www.capture-vendor.example/downloads", "Update entry opens the official downloads page, not an unverified updater");
     } finally { AppPreferences.Current = original; }
   }
 }

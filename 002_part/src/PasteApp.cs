@@ -104,7 +104,7 @@ sealed class ImageResultWindow:Form{
     internal void ToggleFullScreen(){if(!fullScreen){normalBounds=Bounds;normalState=WindowState;WindowState=FormWindowState.Normal;FormBorderStyle=FormBorderStyle.None;Bounds=Screen.FromControl(this).Bounds;fullScreen=true;return;}fullScreen=false;FormBorderStyle=FormBorderStyle.Sizable;Bounds=normalBounds;WindowState=normalState;}
     internal void Transform(RotateFlipType operation,bool remember){
         // Apply the same operation to preserve the stored pixels and the on-screen image.
-        image.RotateFlip(operation);
+        RotateFlip(image, operation);
         // Undo history is capped at 80 steps, dropping the oldest. Any new edit invalidates the
         // redo list.
         if(remember){undo.Add(operation);if(undo.Count>80)undo.RemoveAt(0);redo.Clear();}
@@ -115,6 +115,11 @@ sealed class ImageResultWindow:Form{
     /// <summary>
     /// Flips and 180° rotation are their own inverse, so only 90° and 270° need swapping.
     /// </summary>
+    /// <summary>
+    /// Mono's libgdiplus leaves a flip without rotation undone, so there a flip is made as a quarter
+    /// turn with the flip followed by a quarter turn back, which gives the same pixels.
+    /// </summary>
+    internal static void RotateFlip(Bitmap image,RotateFlipType op){if(Type.GetType("Mono.Runtime")==null||(op!=RotateFlipType.RotateNoneFlipX&&op!=RotateFlipType.RotateNoneFlipY)){image.RotateFlip(op);return;}image.RotateFlip(RotateFlipType.Rotate90FlipX);image.RotateFlip(op==RotateFlipType.RotateNoneFlipX?RotateFlipType.Rotate90FlipNone:RotateFlipType.Rotate270FlipNone);}
     internal static RotateFlipType Inverse(RotateFlipType op){if(op==RotateFlipType.Rotate90FlipNone)return RotateFlipType.Rotate270FlipNone;if(op==RotateFlipType.Rotate270FlipNone)return RotateFlipType.Rotate90FlipNone;return op;}
     /// <summary>
     /// Undo replays the inverse without recording it, then moves the original operation to redo.

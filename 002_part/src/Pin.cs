@@ -87,7 +87,7 @@ internal class Pin : Form {
     void Transform(RotateFlipType operation) { Bitmap next=RenderImage();
         // If the rotate or flip throws, the freshly rendered copy is disposed and the pin keeps
         // its old state.
-        try{next.RotateFlip(operation);}catch{next.Dispose();throw;}
+        try{ImageResultWindow.RotateFlip(next,operation);}catch{next.Dispose();throw;}
         // The marks are baked into the transformed bitmap, so the new state starts with no marks
         // while the step keeps the old image and marks for undo.
         PinStep step=new PinStep(){image=original,marks=marks}; original=next; marks=new System.Collections.Generic.List<Mark>();
