@@ -13,7 +13,6 @@ internal sealed partial class CaptureWindow
     /// A press and release within 3 pixels of each other count as a click, not a drag.
     /// </summary>
     static bool Jitter(Point a, Point b) { return Math.Abs(a.X - b.X) <= 3 && Math.Abs(a.Y - b.Y) <= 3; }
-    static bool Line(string kind) { return kind == "直线" || kind == "箭头" || kind == "折线"; }
 
     List<Mark> Snapshot() { return marks.ConvertAll(mark => mark.Clone()); }
     void Push() { Push(Snapshot()); }
@@ -195,7 +194,7 @@ internal sealed partial class CaptureWindow
     void FinishDrawing(Point p)
     {
         Mark mark = drawing; drawing = null; bool click = Jitter(down, p);
-        if (Line(mark.kind))
+        if (mark.kind == "直线" || mark.kind == "箭头" || mark.kind == "折线")
         {
             mark.b = click ? mark.a : (PointF)p; mark.points = new List<PointF> { mark.a };
             if (!click) { mark.points.Add(p); Add(mark); return; }
