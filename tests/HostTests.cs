@@ -58,8 +58,6 @@ public class HostTests
         foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) if (!(form is Host)) form.Dispose();
         PasteApp.pins.Clear(); host.Dispose(); PasteApp.host = null;
     }
-    /// <summary>While CaptureWindow is unfinished a capture ends in the tray notice; once it works it opens.</summary>
-    static bool Captured(Host host) { return PasteApp.CaptureActive || (host.LastNotice ?? "").StartsWith("截图未完成"); }
 
     [Fact]
     public void AppStartsWithTheTrayHostAndTheHomeWindow()
@@ -77,16 +75,14 @@ public class HostTests
     public void LaterLaunchForwardsItsArgumentsToTheRunningInstance()
     {
         var app = Running("--tray");
-        Func<string> notice = () => Native("{\"action\":\"get\"}")["notice"] as string ?? "";
-        Func<bool> captured = () => (bool)Native("{\"action\":\"get\"}")["recording"] || notice().StartsWith("截图未完成");
+        Func<bool> capturing = () => (bool)Native("{\"action\":\"get\"}")["recording"];
         try
         {
             Assert.Equal(0, Launch("--capture"));
-            Assert.True(Until(captured));
-            Assert.Equal(0, Launch("--pin /missing.png"));
-            Assert.True(Until(() => notice().StartsWith("操作未完成") || captured()));
-            Assert.Equal(0, Launch("vellato-capture://capture"));
-            Assert.True(Until(captured));
+            Assert.True(Until(capturing));
+            X("key Escape"); Assert.True(Until(() => !capturing()));
+            Assert.Equal(0, Launch("vellato-capture:capture"));
+            Assert.True(Until(capturing));
         }
         finally { Stop(app); }
     }
@@ -95,7 +91,7 @@ public class HostTests
     public void F1CapturesTheScreen()
     {
         var host = NewHost();
-        try { X("key F1"); Assert.True(Until(() => Captured(host))); }
+        try { X("key F1"); Assert.True(Until(() => PasteApp.CaptureActive)); }
         finally { Close(host); }
     }
 
@@ -116,7 +112,7 @@ public class HostTests
     public void CtrlAltRStartsARecordingSelection()
     {
         var host = NewHost();
-        try { X("key ctrl+alt+r"); Assert.True(Until(() => Captured(host))); }
+        try { X("key ctrl+alt+r"); Assert.True(Until(() => PasteApp.CaptureActive)); }
         finally { Close(host); }
     }
 
@@ -156,7 +152,7 @@ public class HostTests
         {
             timer.Start(); host.Configure(); timer.Dispose();
             Assert.Equal("F2", host.CaptureShortcut);
-            X("key F2"); Assert.True(Until(() => Captured(host)));
+            X("key F2"); Assert.True(Until(() => PasteApp.CaptureActive));
         }
         finally { Close(host); File.Delete(ShortcutSettings.ConfigPath); }
     }

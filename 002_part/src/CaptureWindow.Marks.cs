@@ -354,18 +354,18 @@ internal sealed partial class CaptureWindow
             if (Selected != null)
             {
                 using (var outline = new Pen(Color.FromArgb(38, 139, 230), 1) { DashStyle = DashStyle.Dash }) { RectangleF r = MarkGeometry.Bounds(Selected); g.DrawRectangle(outline, r.X, r.Y, r.Width, r.Height); }
-                foreach (PointF handle in MarkGeometry.Handles(Selected)) Handle(g, Point.Round(handle));
+                foreach (PointF handle in MarkGeometry.Handles(Selected)) DrawHandle(g, Point.Round(handle));
             }
             if (mode == "橡皮擦" && selection.Contains(pointer)) using (var ring = new Pen(Color.Gray)) { Mark stamp = NewMark("橡皮擦", pointer); RectangleF r = EraserGeometry.At(stamp, pointer); if (eraserRectangle) g.DrawRectangle(ring, r.X, r.Y, r.Width, r.Height); else g.DrawEllipse(ring, r); }
             g.Restore(state);
             if (palette != null) return;
             g.DrawRectangle(accent, selection);
-            foreach (Point handle in RegionPoints()) Handle(g, handle);
+            foreach (Point handle in RegionPoints()) DrawHandle(g, handle);
             Label(g, SizeLabel, new Point(selection.Left, selection.Top >= 26 ? selection.Top - 26 : selection.Top + 4));
             if (pressed && drag != "mark" && drag != "draw" && drag != "vertex" && drag != "text") DrawMagnifier(g);
         }
     }
-    static void Handle(Graphics g, Point at) { var box = new Rectangle(at.X - 3, at.Y - 3, 6, 6); g.FillRectangle(Brushes.White, box); using (var pen = new Pen(Color.FromArgb(38, 139, 230))) g.DrawRectangle(pen, box); }
+    static void DrawHandle(Graphics g, Point at) { var box = new Rectangle(at.X - 3, at.Y - 3, 6, 6); g.FillRectangle(Brushes.White, box); using (var pen = new Pen(Color.FromArgb(38, 139, 230))) g.DrawRectangle(pen, box); }
     void Label(Graphics g, string text, Point at)
     {
         SizeF size = g.MeasureString(text, Font);

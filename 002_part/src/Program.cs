@@ -126,7 +126,7 @@ internal static class PasteApp
             string c = InitialCommand(args);
             if (c == "--home") { host.NotifyStartup(); CaptureHome.Open(); return; }
             if (c == "--tray") { host.NotifyStartup(); return; }
-            if (c.StartsWith("vellato-capture:", StringComparison.OrdinalIgnoreCase)) { Uri uri=new Uri(c); c="--"+uri.Host.ToLowerInvariant(); }
+            if (c.StartsWith("vellato-capture:", StringComparison.OrdinalIgnoreCase)) { Uri uri=new Uri(c); c="--"+(uri.Host+uri.AbsolutePath).Trim('/').ToLowerInvariant(); }
             if (c == "--home") CaptureHome.Open();
             else if (c == "--capture") Capture();
             else if (c == "--paste") ClipboardPin();
