@@ -74,7 +74,7 @@ static class Setup {
         EnsureClosed();
         Extract(InstallRoot);
         string manifestPath = Path.Combine(InstallRoot, "com.valdeza.capture.json");
-        File.WriteAllText(manifestPath, new JavaScriptSerializer().Serialize(new { name = "com.valdeza.capture", description = "青尖截图快捷键设置", path = AppPath, type = "stdio", allowed_origins = new[] { "chrome-extension://YOUR_EXTENSION_ID/" } }));
+        File.WriteAllText(manifestPath, new JavaScriptSerializer().Serialize(new { name = "com.valdeza.capture", description = "青尖截图快捷键设置", path = AppPath, type = "stdio", allowed_origins = new[] { "chrome-extension://EXTENSION_ID_PLACEHOLDER/" } }));
         // The default value of each per-user host key holds the manifest path written above.
         foreach (string registryPath in new[] { "Software\\Google\\Chrome\\NativeMessagingHosts\\com.valdeza.capture", "Software\\Microsoft\\Edge\\NativeMessagingHosts\\com.valdeza.capture" })
             using (var host = Registry.CurrentUser.CreateSubKey(registryPath)) host.SetValue("", manifestPath);
@@ -100,7 +100,8 @@ static class Setup {
         }
     }
     static void Shortcut(string path) {
-        var shellType = Type.GetTypeFromProgID("WScript.Shell"); var shell = Activator.CreateInstance(shellType); object link = null;
+        // A runtime without COM activation (Mono) makes no shortcut and the install goes on.
+        Type shellType; try { shellType = Type.GetTypeFromProgID("WScript.Shell"); } catch (NotImplementedException) { return; } var shell = Activator.CreateInstance(shellType); object link = null;
         try { link = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { path }); var linkType = link.GetType(); linkType.InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { AppPath }); linkType.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { InstallRoot }); linkType.InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, new object[] { AppPath + ",0" }); linkType.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null); }
         finally { if (link != null) Marshal.FinalReleaseComObject(link); Marshal.FinalReleaseComObject(shell); }
     }
