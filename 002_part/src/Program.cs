@@ -199,11 +199,13 @@ internal static class PasteApp
 
     internal static void Copy(Bitmap image,Point? origin=null)
     {
-        using (var png = new MemoryStream())
+        // The clipboard gets a bitmap of its own and a stream left open: Mono keeps these objects and reads
+        // them only when the clipboard is read, after the caller may have disposed its image.
+        var png = new MemoryStream();
         {
             image.Save(png, ImageFormat.Png); png.Position = 0;
             var data = new DataObject();
-            data.SetData(DataFormats.Bitmap, true, image);
+            data.SetData(DataFormats.Bitmap, true, new Bitmap(image));
             // PNG is offered next to the bitmap so apps reading "PNG" get a lossless copy that
             // keeps alpha.
             data.SetData("PNG", false, png);
