@@ -105,7 +105,8 @@ public class HostTests
         var host = NewHost();
         try
         {
-            using (var image = new Bitmap(90, 50)) { PasteApp.Copy(image); X("key F3"); Assert.True(Until(() => PasteApp.pins.Count == 1)); }
+            using (var image = new Bitmap(90, 50)) PasteApp.Copy(image);
+            X("key F3"); Assert.True(Until(() => PasteApp.pins.Count == 1));
             Assert.Equal(new Size(90, 50), PasteApp.pins[0].ClientSize);
         }
         finally { Close(host); }
@@ -183,9 +184,8 @@ public class HostTests
         var front = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(150, 150, 120, 80) };
         try
         {
-            back.Show(); Until(() => back.Visible); front.Show(); Until(() => front.Visible);
-            Rectangle desktop = SystemInformation.VirtualScreen;
-            Rectangle[] windows = null;
+            back.Show(); front.Show();
+            Rectangle desktop = SystemInformation.VirtualScreen; Rectangle[] windows = null;
             Until(() => (windows = CaptureSnap.Snapshot(desktop)).Contains(front.Bounds));
             Assert.Equal(front.Bounds, CaptureSnap.At(windows, new Point(200, 180), desktop));
             Assert.Equal(back.Bounds, CaptureSnap.At(windows, new Point(400, 300), desktop));
