@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 public class InstallerTests
@@ -21,15 +22,12 @@ public class InstallerTests
     internal static string Key(string key) { return Path.Combine(Home, ".mono", "registry", "CurrentUser", key.ToLowerInvariant().Replace('\\', '/'), "values.xml"); }
     internal static string RunValues { get { string file = Key(@"Software\Microsoft\Windows\CurrentVersion\Run"); return File.Exists(file) ? File.ReadAllText(file) : ""; } }
     static readonly string[] WrittenKeys = { @"Software\Google\Chrome\NativeMessagingHosts\com.valdeza.capture", @"Software\Microsoft\Edge\NativeMessagingHosts\com.valdeza.capture", @"Software\Classes\vellato-capture", @"Software\Classes\vellato-capture\shell\open\command", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\VellatoCapture" };
-    static string[] HomeFiles() { return Directory.GetFiles(Home, "*", SearchOption.AllDirectories); }
-    /// <summary>Presses Return, as the user would, on the message box that ends an uninstall.</summary>
+    static string[] HomeFiles(string but) { return Array.FindAll(Directory.GetFiles(Home, "*", SearchOption.AllDirectories), file => !file.StartsWith(but)); }
+    /// <summary>Clicks OK, as the user would, on the message box that ends an uninstall.</summary>
     static int Uninstall()
     {
-        using (var process = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Here, "Vellato-Setup.exe") + "\" --uninstall") { UseShellExecute = false }))
-        {
-            for (int i = 0; !process.WaitForExit(1500); i++) { if (i == 40) { process.Kill(); throw new TimeoutException("--uninstall"); } Process.Start("xdotool", "key Return").WaitForExit(); }
-            return process.ExitCode;
-        }
+        Process.Start("sh", "-c \"timeout 60 xdotool search --sync --name '^OK$' mousemove --window %1 10 10 click 1\"");
+        return Run("Vellato-Setup.exe", "--uninstall");
     }
 
     [Fact]
@@ -42,6 +40,39 @@ public class InstallerTests
         Assert.Contains("\"" + NativeMessaging.AllowedOrigin + "\"", File.ReadAllText(Path.Combine(Setup.InstallRoot, "com.valdeza.capture.json")));
         foreach (string key in WrittenKeys) Assert.True(File.Exists(Key(key)), key);
         Assert.Contains(Setup.AppPath + "&quot; --tray", RunValues);
+    }
+
+    /// <summary>A program started with TMPDIR, where the app's pipe lives, set to pipes, apart from other instances on the machine.</summary>
+    static Process Start(string exe, string arguments, string pipes, bool talk = false)
+    {
+        var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false, RedirectStandardInput = talk, RedirectStandardOutput = talk };
+        info.EnvironmentVariables["TMPDIR"] = pipes; return Process.Start(info);
+    }
+    /// <summary>One request to the installed app as the browser sends it; the answer, or "" if none came.</summary>
+    static string Native(string pipes, string request)
+    {
+        using (var bridge = Start(Setup.AppPath, NativeMessaging.AllowedOrigin, pipes, true))
+        {
+            NativeMessaging.WriteFrame(bridge.StandardInput.BaseStream, request); bridge.StandardInput.Close();
+            try { return NativeMessaging.ReadFrame(bridge.StandardOutput.BaseStream); } catch (EndOfStreamException) { return ""; }
+        }
+    }
+
+    [Fact]
+    public void SetupWindowInstallsWithStartAtLoginAndStartsTheApp()
+    {
+        string pipes = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "setup-" + Guid.NewGuid().ToString("N"))).FullName;
+        using (var setup = Start(Path.Combine(Here, "Vellato-Setup.exe"), "", pipes))
+        {
+            // The user ticks start at login, tabs to the install button and presses Enter.
+            Process.Start("sh", "-c \"timeout 30 xdotool search --sync --name Windows mousemove --window %1 6 11 click 1 && xdotool key Tab Return\"").WaitForExit();
+            Assert.True(setup.WaitForExit(60000));
+        }
+        Assert.Contains(Setup.AppPath + "&quot; --tray", RunValues);
+        // The app the window started answers the browser and takes an update exit from a later launch.
+        Assert.True(SpinWait.SpinUntil(() => Native(pipes, "{\"action\":\"get\"}").Contains("\"ok\":true"), 30000));
+        using (var update = Start(Setup.AppPath, "--exit-for-update", pipes)) Assert.True(update.WaitForExit(20000));
+        Assert.True(SpinWait.SpinUntil(() => Native(pipes, "{\"action\":\"get\"}").Contains("CAPTURE_NOT_RUNNING"), 20000));
     }
 
     [Fact]
@@ -62,9 +93,9 @@ public class InstallerTests
     public void VerifyPayloadUnpacksTheAppAndWritesOnlyTheMarker()
     {
         string folder = Path.Combine(Path.GetTempPath(), "verify-" + Guid.NewGuid().ToString("N"));
-        string[] before = HomeFiles();
+        string[] before = HomeFiles(folder);
         Assert.Equal(0, Run("Vellato-Setup.exe", "--verify-payload \"" + folder + "\""));
-        Assert.Equal(before, HomeFiles());
+        Assert.Equal(before, HomeFiles(folder));
         Assert.True(File.Exists(Path.Combine(folder, "payload-verified.txt")));
         Assert.True(File.Exists(Path.Combine(folder, "Vellato-Desktop-Capture.exe")));
         Assert.True(File.Exists(Path.Combine(folder, "Vellato-Uninstall.exe")));

@@ -120,9 +120,10 @@ internal class Host : Form {
     private void RequestExit() {
         int work = 0;
         // Any open form other than the host, the capture home and the settings window counts as
-        // unsaved capture, pin or recording work and blocks exit.
+        // unsaved capture, pin or recording work and blocks exit. Mono's own forms (a tray balloon,
+        // a message box) are no work, as on Windows where they are no forms.
         foreach (Form form in Application.OpenForms)
-            if (!(form is Host) && !(form is CaptureHome) && !(form is AppSettingsWindow) && !form.IsDisposed) work++;
+            if (!(form is Host) && !(form is CaptureHome) && !(form is AppSettingsWindow) && !form.IsDisposed && form.GetType().Assembly != typeof(Form).Assembly) work++;
         if (work > 0) { Notify("请先保存并关闭截图、贴图或录屏，再退出。当前内容已保留。"); return; }
         Application.Exit();
     }
@@ -159,7 +160,7 @@ internal class Host : Form {
     internal bool ExitForUpdate() {
         int work = 0;
         foreach (Form form in Application.OpenForms)
-            if (!(form is Host) && !(form is CaptureHome) && !form.IsDisposed) work++;
+            if (!(form is Host) && !(form is CaptureHome) && !form.IsDisposed && form.GetType().Assembly != typeof(Form).Assembly) work++;
         if (!UpdateExitAllowed(editLease.Active, configuring, work)) {
             Notify("请先保存并关闭截图、贴图或录屏，再更新青尖。当前内容已保留。");
             return false;
