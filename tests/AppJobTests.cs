@@ -18,17 +18,16 @@ public class AppJobTests
     static T Open<T>() where T : Form { return Application.OpenForms.OfType<T>().LastOrDefault(); }
     static Control Find(Control root, string name) { foreach (Control child in root.Controls) { if (child.AccessibleName == name || child.Text == name) return child; Control found = Find(child, name); if (found != null) return found; } return null; }
     static void Click(Control root, string name) { ((Button)Find(root, name)).PerformClick(); }
-    /// <summary>Answers the next file dialog with this path, typed as the user would.</summary>
-    static void AnswerFileDialog(string path) { Process.Start("sh", "-c \"timeout 30 xdotool search --sync --name '^File name:$' mousemove --window %1 5 5 && sleep 0.5 && xdotool key ctrl+a type '" + path + "' && xdotool key Return\""); }
+    /// <summary>Answers the next file dialog with this path, typed as the user would, who lets go of a shortcut's Ctrl+Alt over it.</summary>
+    static void AnswerFileDialog(string path) { Process.Start("sh", "-c \"timeout 30 xdotool search --sync --name '^File name:$' mousemove --window %1 5 5 && sleep 0.5 && xdotool keyup ctrl+alt key ctrl+a type '" + path + "' && xdotool key Return\""); }
     static Bitmap Text(string text) { var image = new Bitmap(520, 90); using (var g = Graphics.FromImage(image)) { g.Clear(Color.White); g.DrawString(text, new Font("DejaVu Sans", 30), Brushes.Black, 12, 18); } return image; }
     /// <summary>A tray host as Main makes it; the test ends it with Dispose.</summary>
     static Host NewHost() { var host = PasteApp.host = new Host(); IntPtr handle = host.Handle; Assert.True(Wait(() => !NativeMessaging.Json().Serialize(host.Snapshot()).Contains("\"active\":false"))); return host; }
     static void Tray(Host host, string item) { var tray = (NotifyIcon)typeof(Host).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host); tray.ContextMenuStrip.Items.Cast<ToolStripItem>().First(one => one.Text == item).PerformClick(); }
     /// <summary>Runs the host as Main does until the action ends the app (true) or 15 s pass.</summary>
     static bool Ends(Host host, Action action) { bool late = false; using (new System.Threading.Timer(state => host.BeginInvoke(new Action(() => { late = true; host.Close(); })), null, 15000, Timeout.Infinite)) { host.BeginInvoke(action); Application.Run(host); } host.Dispose(); return !late; }
-    /// <summary>Ctrl+Alt+key, the key let go first: modifiers let go while the stand-in's grab is held never reach Mono.</summary>
-    static void Press(string key) { Process.Start("xdotool", "keydown ctrl+alt+" + key + " keyup " + key + " keyup ctrl+alt").WaitForExit(); }
-    static void Pump(int milliseconds) { var clock = Stopwatch.StartNew(); Wait(() => clock.ElapsedMilliseconds > milliseconds); }
+    /// <summary>Ctrl+Alt+key, the key let go first: modifiers let go while the stand-in's grab is held, or over no window of the app, never reach Mono.</summary>
+    static void Press(string key, bool letGo = true) { Process.Start("xdotool", "keydown ctrl+alt+" + key + " keyup " + key + (letGo ? " keyup ctrl+alt" : "")).WaitForExit(); }
     static string Scratch() { string folder = Path.Combine(Path.GetTempPath(), "jobs-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder); return folder; }
 
     [Fact]
@@ -115,21 +114,29 @@ public class AppJobTests
     [Fact]
     public void RecordingPausesResumesAndSavesOnTheShortcuts()
     {
-        var host = NewHost(); string file = Path.Combine(Scratch(), "clip.avi");
-        try
+        var host = NewHost(); string file = Path.Combine(Scratch(), "clip.avi"); RecordingWindow window = null;
+        int grabbed = 0; bool paused = false, resumed = false; Exception failure = null;
+        // The user acts from another thread while the host runs its loop as Main does.
+        var user = new Thread(() =>
         {
-            CaptureServices.Open("录屏", new Bitmap(1, 1), new Rectangle(40, 40, 160, 120)); var window = Open<RecordingWindow>();
-            Assert.True(Wait(() => window.Visible)); Click(window, "开始录制"); Assert.True(window.IsRecording); Pump(600);
-            Press("F8"); Assert.True(Wait(() => !window.IsRecording)); Pump(600);
-            Press("F8"); Assert.True(Wait(() => window.IsRecording)); Pump(600);
-            AnswerFileDialog(file); Press("F9"); Assert.True(Wait(() => window.IsDisposed));
-            byte[] avi = File.ReadAllBytes(file); string text = Encoding.ASCII.GetString(avi);
-            int frames = BitConverter.ToInt32(avi, 48), strh = text.IndexOf("strh"), idx1 = text.LastIndexOf("idx1");
-            Assert.InRange(frames, 8, 40); Assert.Equal("MJPG", text.Substring(strh + 12, 4));
-            Assert.Equal(frames, BitConverter.ToInt32(avi, strh + 40)); Assert.Equal(frames * 16, BitConverter.ToInt32(avi, idx1 + 4));
-            Assert.Equal("00dc", text.Substring(text.IndexOf("movi") + BitConverter.ToInt32(avi, idx1 + 8 + (frames - 1) * 16 + 8), 4));
-        }
-        finally { host.Dispose(); PasteApp.host = null; }
+            try
+            {
+                host.Invoke(new Action(() => { CaptureServices.Open("录屏", new Bitmap(1, 1), new Rectangle(40, 40, 160, 120)); window = Open<RecordingWindow>(); Click(window, "开始录制"); }));
+                int before = PasteApp.screenCaptureCount; Thread.Sleep(1000); grabbed = PasteApp.screenCaptureCount - before;
+                Press("F8"); paused = SpinWait.SpinUntil(() => !window.IsRecording, 10000); Thread.Sleep(500);
+                Press("F8"); resumed = SpinWait.SpinUntil(() => window.IsRecording, 10000); Thread.Sleep(500);
+                AnswerFileDialog(file); Press("F9", false); SpinWait.SpinUntil(() => window.IsDisposed, 30000);
+            }
+            catch (Exception error) { failure = error; }
+            finally { host.BeginInvoke(new Action(host.Close)); }
+        });
+        user.Start(); Application.Run(host); user.Join(); host.Dispose(); PasteApp.host = null;
+        Assert.Null(failure); Assert.True(grabbed >= 5 && paused && resumed, grabbed + " frames in 1 s");
+        byte[] avi = File.ReadAllBytes(file); string text = Encoding.ASCII.GetString(avi);
+        int frames = BitConverter.ToInt32(avi, 48), strh = text.IndexOf("strh"), idx1 = text.LastIndexOf("idx1");
+        Assert.InRange(frames, 15, 60); Assert.Equal("MJPG", text.Substring(strh + 12, 4));
+        Assert.Equal(frames, BitConverter.ToInt32(avi, strh + 40)); Assert.Equal(frames * 16, BitConverter.ToInt32(avi, idx1 + 4));
+        Assert.Equal("00dc", text.Substring(text.IndexOf("movi") + BitConverter.ToInt32(avi, idx1 + 8 + (frames - 1) * 16 + 8), 4));
     }
 
     [Fact]

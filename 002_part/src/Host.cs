@@ -96,7 +96,11 @@ internal class Host : Form {
         // The retry timer runs only while something is unregistered and the dialog is closed.
         retryKeys.Enabled = !configuring && (!shot || !stick || !ExtrasReady);
     }
-    protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); RegisterKeys(); }
+    /// <summary>
+    /// Mono ticks Forms timers (recording frames, key retries) only once the main form has loaded,
+    /// which it does in OnCreateControl when first shown; the host never is, so there it loads here.
+    /// </summary>
+    protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); if (Environment.OSVersion.Platform == PlatformID.Unix) OnCreateControl(); RegisterKeys(); }
     protected override void WndProc(ref Message message) {
         // 0x0312 is WM_HOTKEY; presses are ignored while shortcuts are being edited so a key typed
         // into an editor does not also trigger a capture.
