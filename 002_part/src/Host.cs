@@ -96,7 +96,11 @@ internal class Host : Form {
         // The retry timer runs only while something is unregistered and the dialog is closed.
         retryKeys.Enabled = !configuring && (!shot || !stick || !ExtrasReady);
     }
-    protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); RegisterKeys(); }
+    /// <summary>
+    /// Mono ticks Forms timers (recording frames, key retries) only once the main form has loaded,
+    /// which it does in OnCreateControl when first shown; the host never is, so there it loads here.
+    /// </summary>
+    protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); if (Environment.OSVersion.Platform == PlatformID.Unix) OnCreateControl(); RegisterKeys(); }
     protected override void WndProc(ref Message message) {
         // 0x0312 is WM_HOTKEY; presses are ignored while shortcuts are being edited so a key typed
         // into an editor does not also trigger a capture.
@@ -120,9 +124,10 @@ internal class Host : Form {
     private void RequestExit() {
         int work = 0;
         // Any open form other than the host, the capture home and the settings window counts as
-        // unsaved capture, pin or recording work and blocks exit.
+        // unsaved capture, pin or recording work and blocks exit. Mono's own forms (a tray balloon,
+        // a message box) are no work, as on Windows where they are no forms.
         foreach (Form form in Application.OpenForms)
-            if (!(form is Host) && !(form is CaptureHome) && !(form is AppSettingsWindow) && !form.IsDisposed) work++;
+            if (!(form is Host) && !(form is CaptureHome) && !(form is AppSettingsWindow) && !form.IsDisposed && form.GetType().Assembly != typeof(Form).Assembly) work++;
         if (work > 0) { Notify("请先保存并关闭截图、贴图或录屏，再退出。当前内容已保留。"); return; }
         Application.Exit();
     }
@@ -159,7 +164,7 @@ internal class Host : Form {
     internal bool ExitForUpdate() {
         int work = 0;
         foreach (Form form in Application.OpenForms)
-            if (!(form is Host) && !(form is CaptureHome) && !form.IsDisposed) work++;
+            if (!(form is Host) && !(form is CaptureHome) && !form.IsDisposed && form.GetType().Assembly != typeof(Form).Assembly) work++;
         if (!UpdateExitAllowed(editLease.Active, configuring, work)) {
             Notify("请先保存并关闭截图、贴图或录屏，再更新青尖。当前内容已保留。");
             return false;
