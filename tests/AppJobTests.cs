@@ -19,7 +19,7 @@ public class AppJobTests
     static Control Find(Control root, string name) { foreach (Control child in root.Controls) { if (child.AccessibleName == name || child.Text == name) return child; Control found = Find(child, name); if (found != null) return found; } return null; }
     static void Click(Control root, string name) { ((Button)Find(root, name)).PerformClick(); }
     /// <summary>Answers the next file dialog with this path, typed as the user would, who lets go of a shortcut's Ctrl+Alt over it.</summary>
-    static void AnswerFileDialog(string path) { Process.Start("sh", "-c \"timeout 30 xdotool search --sync --name '^File name:$' mousemove --window %1 5 5 && sleep 0.5 && xdotool keyup ctrl+alt key ctrl+a type '" + path + "' && xdotool key Return\""); }
+    internal static void AnswerFileDialog(string path) { Process.Start("sh", "-c \"timeout 30 xdotool search --sync --name '^File name:$' mousemove --window %1 5 5 && sleep 0.5 && xdotool keyup ctrl+alt key ctrl+a type '" + path + "' && xdotool key Return\""); }
     static Bitmap Text(string text) { var image = new Bitmap(520, 90); using (var g = Graphics.FromImage(image)) { g.Clear(Color.White); g.DrawString(text, new Font("DejaVu Sans", 30), Brushes.Black, 12, 18); } return image; }
     /// <summary>A tray host as Main makes it; the test ends it with Dispose.</summary>
     static Host NewHost() { var host = PasteApp.host = new Host(); IntPtr handle = host.Handle; Assert.True(Wait(() => !NativeMessaging.Json().Serialize(host.Snapshot()).Contains("\"active\":false"))); return host; }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -54,12 +53,9 @@ public class CaptureTests
     public void SaveWritesTheFileChosenInTheDialog()
     {
         string file = Path.Combine(Scratch(), "saved.jpg");
-        var answer = new System.Windows.Forms.Timer { Interval = 1500 };
-        // The save dialog is modal: the user types the file name and presses Enter.
-        answer.Tick += delegate { answer.Stop(); using (var xdotool = Process.Start("xdotool", "type --delay 20 " + file)) xdotool.WaitForExit(); using (var xdotool = Process.Start("xdotool", "key Return")) xdotool.WaitForExit(); };
         using (var window = Selected(new Rectangle(40, 30, 120, 90)))
         {
-            answer.Start(); window.Choose("保存"); answer.Dispose();
+            AppJobTests.AnswerFileDialog(file); window.Choose("保存");
             Assert.True(window.IsDisposed);
         }
         using (var saved = Image.FromFile(file)) Assert.Equal(new Size(120, 90), saved.Size);

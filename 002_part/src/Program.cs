@@ -54,11 +54,11 @@ internal static class PasteApp
         if (args.Length > 1 && args[0] == "--self-test") { testing = true; try { NativeSelfTest.Run(args[1]); } catch (Exception exception) { Directory.CreateDirectory(args[1]); File.WriteAllText(Path.Combine(args[1], "failure.txt"), exception.ToString()); Environment.ExitCode = 1; } return; }
         bool first; using (new Mutex(true, @"Local\" + InstanceName, out first))
         {
-            // An update exit sent when no instance is running has nothing to stop, so the new
-            // process just quits.
             // A Unix runtime keeps a named mutex inside one process, so there a running instance is found
             // through its pipe, which then receives this launch's arguments.
             if (first && Environment.OSVersion.Platform == PlatformID.Unix) try { using (NamedPipeClientStream p = new NamedPipeClientStream(".", InstanceName, PipeDirection.Out)) { p.Connect(300); using (StreamWriter w = new StreamWriter(p)) w.WriteLine(string.Join("|", args)); } return; } catch (TimeoutException) { }
+            // An update exit sent when no instance is running has nothing to stop, so the new
+            // process just quits.
             if (first && IsUpdateExit(args)) return;
             // A later launch forwards its arguments joined by '|' and exits; if the first instance
             // has not opened its pipe within 3 seconds the user is told to retry.
@@ -199,16 +199,17 @@ internal static class PasteApp
 
     internal static void Copy(Bitmap image,Point? origin=null)
     {
-        // The clipboard gets a bitmap of its own and a stream left open: Mono keeps these objects and reads
-        // them only when the clipboard is read, after the caller may have disposed its image.
-        var png = new MemoryStream();
+        using (var png = new MemoryStream())
         {
             image.Save(png, ImageFormat.Png); png.Position = 0;
             var data = new DataObject();
-            data.SetData(DataFormats.Bitmap, true, new Bitmap(image));
+            data.SetData(DataFormats.Bitmap, true, image);
             // PNG is offered next to the bitmap so apps reading "PNG" get a lossless copy that
             // keeps alpha.
             data.SetData("PNG", false, png);
+            // Mono's clipboard keeps this object and reads it after the caller has disposed the image and
+            // the stream, so there it holds copies.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) { data.SetData(DataFormats.Bitmap, true, new Bitmap(image)); data.SetData("PNG", false, png.ToArray()); }
             ClipboardPlacement placement = origin.HasValue ? new ClipboardPlacement(origin.Value, image.Size) : null;
             if (placement != null) placement.Tag(data);
             // The stored placement is only updated once the clipboard write succeeds, so a failed
