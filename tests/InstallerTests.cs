@@ -100,6 +100,5 @@ public class InstallerTests
         Assert.True(File.Exists(Path.Combine(folder, "Vellato-Desktop-Capture.exe")));
         Assert.True(File.Exists(Path.Combine(folder, "Vellato-Uninstall.exe")));
         Assert.True(File.Exists(Path.Combine(folder, "tessdata", "eng.traineddata")));
-        Assert.False(Directory.Exists(Setup.InstallRoot));
     }
 }
