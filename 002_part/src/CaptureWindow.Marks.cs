@@ -69,12 +69,11 @@ internal sealed partial class CaptureWindow
         if (mark.kind != "矩形" && mark.kind != "椭圆") return MarkGeometry.Hit(mark, point);
         RectangleF bounds = MarkGeometry.Bounds(mark); bounds.Inflate(Math.Max(5, mark.width), Math.Max(5, mark.width)); return bounds.Contains(point);
     }
-    Point[] RegionPoints()
+    PointF[] RegionPoints()
     {
         Rectangle r = selection; int cx = r.Left + r.Width / 2, cy = r.Top + r.Height / 2;
-        return new[] { new Point(r.Left, r.Top), new Point(cx, r.Top), new Point(r.Right, r.Top), new Point(r.Right, cy), new Point(r.Right, r.Bottom), new Point(cx, r.Bottom), new Point(r.Left, r.Bottom), new Point(r.Left, cy) };
+        return new PointF[] { new Point(r.Left, r.Top), new Point(cx, r.Top), new Point(r.Right, r.Top), new Point(r.Right, cy), new Point(r.Right, r.Bottom), new Point(cx, r.Bottom), new Point(r.Left, r.Bottom), new Point(r.Left, cy) };
     }
-    int RegionHandleAt(Point point) { Point[] at = RegionPoints(); for (int i = 0; i < at.Length; i++) if (Math.Abs(at[i].X - point.X) <= 6 && Math.Abs(at[i].Y - point.Y) <= 6) return i; return -1; }
 
     Cursor CursorAt(Point point)
     {
@@ -87,7 +86,7 @@ internal sealed partial class CaptureWindow
         }
         if (mode != "选择") return mode == "文字" ? Cursors.IBeam : Cursors.Cross;
         if (MarkAt(point) != null) return Cursors.SizeAll;
-        int region = palette == null ? RegionHandleAt(point) : -1;
+        int region = palette == null ? HandleAt(RegionPoints(), point) : -1;
         return region >= 0 ? RegionCursors[region] : selection.Contains(point) && palette == null ? Cursors.SizeAll : Cursors.Default;
     }
 
@@ -135,7 +134,7 @@ internal sealed partial class CaptureWindow
         {
             Mark hit = MarkAt(p); if (hit != null) { Selected = hit; BeginMarkDrag(-1); return; }
             if (palette != null) return;
-            int region = RegionHandleAt(p);
+            int region = HandleAt(RegionPoints(), p);
             if (region >= 0 || selection.Contains(p)) { drag = region >= 0 ? RegionHandles[region] : "move"; dragRegion = selection; toolbar.Visible = styles.Visible = false; }
             // A new region may be drawn outside the old one while it holds no marks.
             else if (marks.Count == 0) { drag = "region"; toolbar.Visible = styles.Visible = false; }
@@ -360,7 +359,7 @@ internal sealed partial class CaptureWindow
             g.Restore(state);
             if (palette != null) return;
             g.DrawRectangle(accent, selection);
-            foreach (Point handle in RegionPoints()) DrawHandle(g, handle);
+            foreach (PointF handle in RegionPoints()) DrawHandle(g, Point.Round(handle));
             Label(g, SizeLabel, new Point(selection.Left, selection.Top >= 26 ? selection.Top - 26 : selection.Top + 4));
             if (pressed && drag != "mark" && drag != "draw" && drag != "vertex" && drag != "text") DrawMagnifier(g);
         }
