@@ -212,7 +212,7 @@ internal static class NativeSelfTest {
       pin.Zoom(0.5); Assert(pin.ImagePoint(new Point(2, 1)) == new PointF(4, 2), "Tiny pin annotation coordinates follow actual displayed image"); pin.Zoom(0.1);
       // 8x6 at 0.1 is 0.8x0.6. The size is held at 1x1 and not raised to any larger minimum; Mono's
       // X11 driver keeps every borderless window at least 2x2.
-      Assert(pin.Size == (Type.GetType("Mono.Runtime") == null ? new Size(1,1) : new Size(2,2)), "Smallest zoom remains drawable without stretching to a toolbar-sized minimum"); pin.Rotate();
+      Assert(pin.Size == (Environment.OSVersion.Platform != PlatformID.Unix ? new Size(1,1) : new Size(2,2)), "Smallest zoom remains drawable without stretching to a toolbar-sized minimum"); pin.Rotate();
       // Rotation changes the rendered source from 8x6 to 6x8, whatever the displayed zoom.
       using (var rendered = pin.RenderImage()) Assert(rendered.Size == new Size(6,8), "Pin rotation swaps original dimensions");
       // Two collapses must return the pin to its size before the first one.

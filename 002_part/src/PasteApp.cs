@@ -113,13 +113,13 @@ sealed class ImageResultWindow:Form{
         view.Fit();
     }
     /// <summary>
-    /// Flips and 180° rotation are their own inverse, so only 90° and 270° need swapping.
-    /// </summary>
-    /// <summary>
-    /// Mono's libgdiplus leaves a flip without rotation undone, so there a flip is made as a quarter
+    /// libgdiplus (Mono on Unix) leaves a flip without rotation undone, so there a flip is made as a quarter
     /// turn with the flip followed by a quarter turn back, which gives the same pixels.
     /// </summary>
-    internal static void RotateFlip(Bitmap image,RotateFlipType op){if(Type.GetType("Mono.Runtime")==null||(op!=RotateFlipType.RotateNoneFlipX&&op!=RotateFlipType.RotateNoneFlipY)){image.RotateFlip(op);return;}image.RotateFlip(RotateFlipType.Rotate90FlipX);image.RotateFlip(op==RotateFlipType.RotateNoneFlipX?RotateFlipType.Rotate90FlipNone:RotateFlipType.Rotate270FlipNone);}
+    internal static void RotateFlip(Bitmap image,RotateFlipType op){if(Environment.OSVersion.Platform!=PlatformID.Unix||(op!=RotateFlipType.RotateNoneFlipX&&op!=RotateFlipType.RotateNoneFlipY)){image.RotateFlip(op);return;}image.RotateFlip(RotateFlipType.Rotate90FlipX);image.RotateFlip(op==RotateFlipType.RotateNoneFlipX?RotateFlipType.Rotate90FlipNone:RotateFlipType.Rotate270FlipNone);}
+    /// <summary>
+    /// Flips and 180° rotation are their own inverse, so only 90° and 270° need swapping.
+    /// </summary>
     internal static RotateFlipType Inverse(RotateFlipType op){if(op==RotateFlipType.Rotate90FlipNone)return RotateFlipType.Rotate270FlipNone;if(op==RotateFlipType.Rotate270FlipNone)return RotateFlipType.Rotate90FlipNone;return op;}
     /// <summary>
     /// Undo replays the inverse without recording it, then moves the original operation to redo.
