@@ -37,6 +37,8 @@ public class CaptureTests
                 PasteApp.Capture();
                 var capture = Application.OpenForms.OfType<CaptureWindow>().Single();
                 capture.TestDrag(new Point(210, 160), new Point(350, 240));
+                // The window's keys work again once a typed text is committed.
+                capture.TestText(new Point(300, 180), "Abc"); Assert.True(capture.ContainsFocus);
                 capture.Choose("复制");
                 Assert.True(capture.IsDisposed);
                 using (var copied = PasteApp.ClipboardBitmap(Clipboard.GetDataObject()))

@@ -13,15 +13,15 @@ public class HostTests
 {
     /// <summary>The running instance's pipe lives in TMPDIR; a folder of this run's own keeps other runs' instances apart.</summary>
     static readonly string Pipes = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid().ToString("N"))).FullName;
-    static Process App(string arguments)
+    static Process App(string arguments, string folder = "")
     {
-        var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Vellato-Desktop-Capture.exe") + "\" " + arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+        var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Vellato-Desktop-Capture.exe") + "\" " + arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = folder };
         info.EnvironmentVariables["TMPDIR"] = Pipes;
         return Process.Start(info);
     }
-    static int Launch(string arguments)
+    static int Launch(string arguments, string folder = "")
     {
-        using (var app = App(arguments)) { bool exited = app.WaitForExit(20000); if (!exited) app.Kill(); Assert.True(exited, arguments); return app.ExitCode; }
+        using (var app = App(arguments, folder)) { bool exited = app.WaitForExit(20000); if (!exited) app.Kill(); Assert.True(exited, arguments); return app.ExitCode; }
     }
     /// <summary>One request through the exe as the browser starts it: a framed JSON in, a framed JSON out.</summary>
     static Dictionary<string, object> Native(string json)
@@ -83,6 +83,11 @@ public class HostTests
             X("key Escape"); Assert.True(Until(() => !capturing()));
             Assert.Equal(0, Launch("vellato-capture:capture"));
             Assert.True(Until(capturing));
+            // A relative --pin names a file in the folder of the launch that forwards it.
+            X("key Escape"); Assert.True(Until(() => !capturing()));
+            using (var shot = new Bitmap(123, 77)) shot.Save(Path.Combine(Pipes, "shot.png"));
+            Assert.Equal(0, Launch("--pin shot.png", Pipes));
+            Assert.True(Until(() => CaptureSnap.Snapshot(SystemInformation.VirtualScreen).Any(r => r.Size == new Size(123, 77))));
         }
         finally { Stop(app); }
     }

@@ -23,11 +23,11 @@ public class InstallerTests
     internal static string RunValues { get { string file = Key(@"Software\Microsoft\Windows\CurrentVersion\Run"); return File.Exists(file) ? File.ReadAllText(file) : ""; } }
     static readonly string[] WrittenKeys = { @"Software\Google\Chrome\NativeMessagingHosts\com.valdeza.capture", @"Software\Microsoft\Edge\NativeMessagingHosts\com.valdeza.capture", @"Software\Classes\vellato-capture", @"Software\Classes\vellato-capture\shell\open\command", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\VellatoCapture" };
     static string[] HomeFiles(string but) { return Array.FindAll(Directory.GetFiles(Home, "*", SearchOption.AllDirectories), file => !file.StartsWith(but)); }
-    /// <summary>Clicks OK, as the user would, on the message box that ends an uninstall.</summary>
-    static int Uninstall()
+    /// <summary>Runs setup and clicks OK, as the user would, on the message box that ends it (an uninstall's, or a refusal's).</summary>
+    static int Answered(string arguments)
     {
         Process.Start("sh", "-c \"timeout 60 xdotool search --sync --name '^OK$' mousemove --window %1 10 10 click 1\"");
-        return Run("Vellato-Setup.exe", "--uninstall");
+        return Run("Vellato-Setup.exe", arguments);
     }
 
     [Fact]
@@ -82,11 +82,27 @@ public class InstallerTests
         string shot = Path.Combine(AppPreferences.DefaultScreenshotDirectory, "kept.png");
         Directory.CreateDirectory(Path.GetDirectoryName(shot)); File.WriteAllText(shot, "");
         Directory.CreateDirectory(Path.GetDirectoryName(AppPreferences.ConfigPath)); File.WriteAllText(AppPreferences.ConfigPath, "<preferences />");
-        Assert.Equal(0, Uninstall());
+        Assert.Equal(0, Answered("--uninstall"));
         Assert.False(Directory.Exists(Setup.InstallRoot));
         foreach (string key in WrittenKeys) Assert.False(File.Exists(Key(key)), key);
         Assert.DoesNotContain("VellatoCapture", RunValues);
         Assert.True(File.Exists(shot) && File.Exists(AppPreferences.ConfigPath));
+    }
+
+    [Fact]
+    public void InstallIsRefusedWhileTheInstalledAppRuns()
+    {
+        Assert.Equal(0, Run("Vellato-Setup.exe", "--install"));
+        DateTime installed = File.GetLastWriteTimeUtc(Setup.AppPath);
+        string pipes = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "running-" + Guid.NewGuid().ToString("N"))).FullName;
+        using (var app = Start(Setup.AppPath, "--tray", pipes))
+            try
+            {
+                Assert.True(SpinWait.SpinUntil(() => Native(pipes, "{\"action\":\"get\"}").Contains("\"ok\":true"), 30000));
+                Assert.Equal(0, Answered("--install"));
+                Assert.Equal(installed, File.GetLastWriteTimeUtc(Setup.AppPath));
+            }
+            finally { app.Kill(); app.WaitForExit(); }
     }
 
     [Fact]

@@ -68,7 +68,12 @@ static class Setup {
     /// Only a copy started from AppPath blocks setup. Processes whose main module cannot be read
     /// throw Win32Exception and are ignored.
     /// </summary>
-    static void EnsureClosed() { foreach (Process process in Process.GetProcessesByName("Vellato-Desktop-Capture")) using (process) { try { if (string.Equals(process.MainModule.FileName, AppPath, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("青尖截图正在运行。请先保存截图和录屏，在系统托盘退出青尖截图，再继续安装或卸载。"); } catch (Win32Exception) {} } }
+    static void EnsureClosed() { foreach (Process process in Process.GetProcessesByName("Vellato-Desktop-Capture")) using (process) { try { if (string.Equals(process.MainModule.FileName, AppPath, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(RunningMessage); } catch (Win32Exception) {} }
+        // Under Mono the app's process is the runtime, whose name and main module are mono-sgen; there a copy
+        // started from AppPath is one whose command line names it. Processes gone meanwhile are ignored.
+        if (Environment.OSVersion.Platform == PlatformID.Unix) foreach (string process in Directory.GetDirectories("/proc")) { try { if (Array.IndexOf(File.ReadAllText(Path.Combine(process, "cmdline")).Split('\0'), AppPath) < 0) continue; } catch (IOException) { continue; } catch (UnauthorizedAccessException) { continue; } throw new InvalidOperationException(RunningMessage); }
+    }
+    const string RunningMessage = "青尖截图正在运行。请先保存截图和录屏，在系统托盘退出青尖截图，再继续安装或卸载。";
     internal static void Install(bool desktop, bool startup) {
         // This runs before extraction so files of a running copy are not overwritten.
         EnsureClosed();

@@ -284,7 +284,7 @@ internal sealed partial class CaptureWindow
     }
     static PointF NoteAt(Mark number) { float diameter = Math.Max(26, number.width * 5 + 12); return new PointF(number.a.X + diameter, number.a.Y - 12); }
     void FitInline() { Size text = TextRenderer.MeasureText(inline.Text + "  ", inline.Font); inline.Size = new Size(Math.Max(120, text.Width + 16), Math.Max(inline.Font.Height + 10, text.Height + 10)); }
-    void CloseInline() { TextBox box = inline; inline = null; inlineMark = null; inlineBefore = null; Controls.Remove(box); box.Dispose(); Invalidate(); }
+    void CloseInline() { TextBox box = inline; inline = null; inlineMark = null; inlineBefore = null; Controls.Remove(box); box.Dispose(); Focus(); Invalidate(); }
 
     /// <summary>
     /// Blank text adds nothing, removes an edited text, and turns a note back into its plain number.

@@ -52,6 +52,8 @@ internal static class PasteApp
         // Self-test writes the exception to failure.txt in the given directory and exits with code
         // 1, so a harness can check the result without a UI.
         if (args.Length > 1 && args[0] == "--self-test") { testing = true; try { NativeSelfTest.Run(args[1]); } catch (Exception exception) { Directory.CreateDirectory(args[1]); File.WriteAllText(Path.Combine(args[1], "failure.txt"), exception.ToString()); Environment.ExitCode = 1; } return; }
+        // A running instance opens the file in its own folder, so the file of a forwarded --pin is named in full.
+        if (args.Length > 1 && args[0] == "--pin") args[1] = Path.GetFullPath(args[1]);
         bool first; using (new Mutex(true, @"Local\" + InstanceName, out first))
         {
             // A Unix runtime keeps a named mutex inside one process, so there a running instance is found

@@ -355,7 +355,9 @@ internal sealed class RecordingWindow : Form
         FormClosing += delegate(object s, FormClosingEventArgs e) { if (!closing && writer != null) { e.Cancel = true; Save(); } };
         Shown += delegate
         {
-            if (!PasteApp.testing && mask == null)
+            // Mono's X11 driver cuts no hole for a form's Region and ignores Opacity, so on Unix the mask
+            // would cover the region being recorded: there the recording runs without it, as in the self-test.
+            if (!PasteApp.testing && mask == null && Environment.OSVersion.Platform != PlatformID.Unix)
             {
                 mask = new RecordingMask(SystemInformation.VirtualScreen, region);
                 mask.Show();

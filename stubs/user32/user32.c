@@ -2,7 +2,9 @@
    It has only the calls this app makes, done through the X server:
    - RegisterHotKey / UnregisterHotKey grab the key on the root window; a listener thread posts each press
      to the registering window as WM_HOTKEY through Mono's _SWF_PostMessageAtom ClientMessage (a key the
-     X server acts on itself, as Ctrl+Alt+F1..F12, loses that action while it is registered).
+     X server acts on itself, as Ctrl+Alt+F1..F12, loses that action while it is registered). As on Windows the
+     hotkey takes only its own press: the grab freezes the keyboard and is let go at once, so the keys that
+     follow (the modifiers' releases among them) reach the focused window.
    - EnumWindows, IsWindowVisible, IsIconic, GetWindowRect answer for the root's children (top first).
    - SendMessage(window, WM_NCLBUTTONDOWN, HTCAPTION, 0) moves the window's top level with the pointer
      until button 1 is released, as Windows' caption drag does; ReleaseCapture has nothing to do.
@@ -86,6 +88,7 @@ static void *listen_keys(void *unused) {
         while (XPending(keys)) {
             XEvent event; XNextEvent(keys, &event);
             if (event.type != KeyPress) continue;
+            XUngrabKeyboard(keys, event.xkey.time);
             unsigned int mods = event.xkey.state & (ShiftMask | ControlMask | Mod1Mask | Mod4Mask);
             for (int i = 0; i < count; i++) if (hotkeys[i].code == event.xkey.keycode && hotkeys[i].mods == mods) {
                 XEvent message = { 0 };
@@ -115,7 +118,7 @@ BOOL RegisterHotKey(Window window, int id, unsigned int modifiers, unsigned int 
     if (ok) {
         Window root = DefaultRootWindow(keys);
         failed = 0;
-        for (int i = 0; i < 4; i++) XGrabKey(keys, code, mods | extra[i], root, True, GrabModeAsync, GrabModeAsync);
+        for (int i = 0; i < 4; i++) XGrabKey(keys, code, mods | extra[i], root, True, GrabModeAsync, GrabModeSync);
         XSync(keys, False);
         if (failed) { for (int i = 0; i < 4; i++) XUngrabKey(keys, code, mods | extra[i], root); XSync(keys, False); ok = 0; }
         else { hotkeys[count] = (struct hotkey){ window, id, vk, modifiers, mods, code }; hotkeys[count].actions = take_action(&hotkeys[count]); count++; XSync(keys, False); }
