@@ -18,16 +18,16 @@ public class AppJobTests
     static T Open<T>() where T : Form { return Application.OpenForms.OfType<T>().LastOrDefault(); }
     static Control Find(Control root, string name) { foreach (Control child in root.Controls) { if (child.AccessibleName == name || child.Text == name) return child; Control found = Find(child, name); if (found != null) return found; } return null; }
     static void Click(Control root, string name) { ((Button)Find(root, name)).PerformClick(); }
-    /// <summary>Answers the next file dialog with this path, typed as the user would, who lets go of a shortcut's Ctrl+Alt over it.</summary>
-    internal static void AnswerFileDialog(string path) { Process.Start("sh", "-c \"timeout 30 xdotool search --sync --name '^File name:$' mousemove --window %1 5 5 && sleep 0.5 && xdotool keyup ctrl+alt key ctrl+a type '" + path + "' && xdotool key Return\""); }
+    /// <summary>Answers the next file dialog with this path, typed as the user would; a search that a window closing under it ends is tried again.</summary>
+    internal static void AnswerFileDialog(string path) { Process.Start("sh", "-c \"for i in 1 2 3; do timeout 30 xdotool search --sync --name '^File name:$' mousemove --window %1 5 5 && break; done && sleep 0.5 && xdotool key ctrl+a type '" + path + "' && xdotool key Return\""); }
     static Bitmap Text(string text) { var image = new Bitmap(520, 90); using (var g = Graphics.FromImage(image)) { g.Clear(Color.White); g.DrawString(text, new Font("DejaVu Sans", 30), Brushes.Black, 12, 18); } return image; }
     /// <summary>A tray host as Main makes it; the test ends it with Dispose.</summary>
     static Host NewHost() { var host = PasteApp.host = new Host(); IntPtr handle = host.Handle; Assert.True(Wait(() => !NativeMessaging.Json().Serialize(host.Snapshot()).Contains("\"active\":false"))); return host; }
     static void Tray(Host host, string item) { var tray = (NotifyIcon)typeof(Host).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host); tray.ContextMenuStrip.Items.Cast<ToolStripItem>().First(one => one.Text == item).PerformClick(); }
     /// <summary>Runs the host as Main does until the action ends the app (true) or 15 s pass.</summary>
     static bool Ends(Host host, Action action) { bool late = false; using (new System.Threading.Timer(state => host.BeginInvoke(new Action(() => { late = true; host.Close(); })), null, 15000, Timeout.Infinite)) { host.BeginInvoke(action); Application.Run(host); } host.Dispose(); return !late; }
-    /// <summary>Ctrl+Alt+key, the key let go first: modifiers let go while the stand-in's grab is held, or over no window of the app, never reach Mono.</summary>
-    static void Press(string key, bool letGo = true) { Process.Start("xdotool", "keydown ctrl+alt+" + key + " keyup " + key + (letGo ? " keyup ctrl+alt" : "")).WaitForExit(); }
+    /// <summary>A Ctrl+Alt shortcut pressed and let go as the user does.</summary>
+    static void Press(string key) { Process.Start("xdotool", "key ctrl+alt+" + key).WaitForExit(); }
     static string Scratch() { string folder = Path.Combine(Path.GetTempPath(), "jobs-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder); return folder; }
 
     [Fact]
@@ -125,7 +125,7 @@ public class AppJobTests
                 int before = PasteApp.screenCaptureCount; Thread.Sleep(1000); grabbed = PasteApp.screenCaptureCount - before;
                 Press("F8"); paused = SpinWait.SpinUntil(() => !window.IsRecording, 10000); Thread.Sleep(500);
                 Press("F8"); resumed = SpinWait.SpinUntil(() => window.IsRecording, 10000); Thread.Sleep(500);
-                AnswerFileDialog(file); Press("F9", false); SpinWait.SpinUntil(() => window.IsDisposed, 30000);
+                AnswerFileDialog(file); Press("F9"); SpinWait.SpinUntil(() => window.IsDisposed, 30000);
             }
             catch (Exception error) { failure = error; }
             finally { host.BeginInvoke(new Action(host.Close)); }

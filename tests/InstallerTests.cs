@@ -26,7 +26,7 @@ public class InstallerTests
     /// <summary>Runs setup and clicks OK, as the user would, on the message box that ends it (an uninstall's, or a refusal's).</summary>
     static int Answered(string arguments)
     {
-        Process.Start("sh", "-c \"timeout 60 xdotool search --sync --name '^OK$' mousemove --window %1 10 10 click 1\"");
+        Process.Start("sh", "-c \"for i in 1 2 3; do timeout 60 xdotool search --sync --name '^OK$' mousemove --window %1 10 10 click 1 && break; done\"");
         return Run("Vellato-Setup.exe", arguments);
     }
 
