@@ -37,8 +37,8 @@ public class CaptureTests
                 PasteApp.Capture();
                 var capture = Application.OpenForms.OfType<CaptureWindow>().Single();
                 capture.TestDrag(new Point(210, 160), new Point(350, 240));
-                // The window's keys work again once a typed text is committed.
-                capture.TestText(new Point(300, 180), "Abc"); Assert.True(capture.ContainsFocus);
+                // The window itself, not a toolbar control, takes the keys again once a typed text is committed.
+                capture.TestText(new Point(300, 180), "Abc"); Assert.True(capture.Focused);
                 capture.Choose("复制");
                 Assert.True(capture.IsDisposed);
                 using (var copied = PasteApp.ClipboardBitmap(Clipboard.GetDataObject()))

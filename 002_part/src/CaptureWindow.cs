@@ -88,7 +88,7 @@ internal sealed partial class CaptureWindow : Form
 
     void Choice(CaptureChoiceButton choice, string name, int width, object[] items, int index, Action<int> picked)
     {
-        choice.AccessibleName = name; choice.Width = width; choice.Margin = new Padding(2, 0, 2, 0); choice.Items.AddRange(items); choice.SelectedIndex = Math.Max(0, index);
+        choice.AccessibleName = name; choice.Width = width; choice.Margin = new Padding(2, 0, 2, 0); choice.TabStop = false; choice.Items.AddRange(items); choice.SelectedIndex = Math.Max(0, index);
         tips.SetToolTip(choice, name); choice.SelectionChangeCommitted += delegate { picked(choice.SelectedIndex); }; styles.Controls.Add(choice);
     }
 
