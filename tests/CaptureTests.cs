@@ -52,6 +52,13 @@ public class CaptureTests
     }
 
     [Fact]
+    public void AnEmptyTextMarkResizesToFiniteCoordinates()
+    {
+        Mark resized = MarkGeometry.Resize(new Mark { kind = "文字", text = "", a = new PointF(10, 10) }, new RectangleF(10, 10, 100, 40));
+        Assert.Equal(new PointF(10, 10), resized.a);
+    }
+
+    [Fact]
     public void SaveWritesTheFileChosenInTheDialog()
     {
         string file = Path.Combine(Scratch(), "saved.jpg");

@@ -164,7 +164,7 @@ internal class Host : Form {
     internal bool ExitForUpdate() {
         int work = 0;
         foreach (Form form in Application.OpenForms)
-            if (!(form is Host) && !(form is CaptureHome) && !form.IsDisposed && form.GetType().Assembly != typeof(Form).Assembly) work++;
+            if (!(form is Host) && !(form is CaptureHome) && !(form is AppSettingsWindow) && !form.IsDisposed && form.GetType().Assembly != typeof(Form).Assembly) work++;
         if (!UpdateExitAllowed(editLease.Active, configuring, work)) {
             Notify("请先保存并关闭截图、贴图或录屏，再更新青尖。当前内容已保留。");
             return false;

@@ -22,9 +22,9 @@ internal static class MarkGeometry
             using (Graphics graphics = Graphics.FromImage(bitmap))
             using (Font font = mark.Font())
             {
-                // A null text is measured as a single space, so an empty text mark still has a
-                // size.
-                SizeF size = graphics.MeasureString(mark.text ?? " ", font);
+                // A null or empty text is measured as a single space, so an empty text mark still
+                // has a size.
+                SizeF size = graphics.MeasureString(string.IsNullOrEmpty(mark.text) ? " " : mark.text, font);
                 return new RectangleF(mark.a, size);
             }
         }
@@ -75,8 +75,8 @@ internal static class MarkGeometry
         if (!bounds.Contains(point)) return false;
         if (mark.kind == "序号标注")
         {
-            RectangleF callout = CalloutBox(mark);
-            if (callout.Contains(point) || (Math.Abs(point.X - mark.a.X) < 18 && Math.Abs(point.Y - mark.a.Y) < 18)) return true;
+            RectangleF callout = CalloutBox(mark); float reach = Math.Max(18, (mark.width * 5 + 12) / 2);
+            if (callout.Contains(point) || (Math.Abs(point.X - mark.a.X) < reach && Math.Abs(point.Y - mark.a.Y) < reach)) return true;
             using (GraphicsPath path = new GraphicsPath()) using (Pen pen = new Pen(Color.Black, 10))
             { path.AddLine(mark.a, new PointF(callout.Left, callout.Top + callout.Height / 2)); return path.IsOutlineVisible(point, pen); }
         }
@@ -125,8 +125,8 @@ internal static class MarkGeometry
         resized.a = map(original.a); resized.b = map(original.b);
         resized.points = original.points.ConvertAll<PointF>(delegate(PointF p) { return map(p); });
         // Text scales by the smaller axis factor and is clamped to 8–200; an unset size counts as
-        // 24.
-        if (resized.kind == "文字") resized.fontSize = Math.Max(8, Math.Min(200, (original.fontSize > 0 ? original.fontSize : 24) * Math.Min(sx, sy)));
+        // the width-derived size that Font() draws.
+        if (resized.kind == "文字") resized.fontSize = Math.Max(8, Math.Min(200, (original.fontSize > 0 ? original.fontSize : Math.Max(12, original.width * 4 + 6) * 96 / 72) * Math.Min(sx, sy)));
         if (resized.kind == "序号") resized.width = Math.Max(1, Math.Min(30, original.width * Math.Min(sx, sy)));
         return resized;
     }

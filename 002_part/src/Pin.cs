@@ -174,7 +174,7 @@ internal class Pin : Form {
     /// stays open.
     /// </summary>
     protected override bool ProcessCmdKey(ref Message msg, Keys key) { try{if(HandleKey(key))return true;}catch(Exception error){ExportFailure(error);return true;}return base.ProcessCmdKey(ref msg,key); }
-    protected override void Dispose(bool disposing) { if(disposing){CloseEditor();original.Dispose();ClearSteps(undoSteps);ClearSteps(redoSteps);}base.Dispose(disposing); }
+    protected override void Dispose(bool disposing) { if(disposing){CloseEditor();original.Dispose();if(ContextMenuStrip!=null)ContextMenuStrip.Dispose();ClearSteps(undoSteps);ClearSteps(redoSteps);}base.Dispose(disposing); }
     readonly List<PinStep> undoSteps=new List<PinStep>(),redoSteps=new List<PinStep>();
     internal CaptureWindow Editor { get { return editor; } }
     internal void OpenEditor(string tool = "选择") {
