@@ -124,9 +124,9 @@ internal static class MarkGeometry
         Func<PointF, PointF> map = delegate(PointF p) { return new PointF(target.Left + (p.X - source.Left) * sx, target.Top + (p.Y - source.Top) * sy); };
         resized.a = map(original.a); resized.b = map(original.b);
         resized.points = original.points.ConvertAll<PointF>(delegate(PointF p) { return map(p); });
-        // Text scales by the smaller axis factor and is clamped to 8–200; an unset size counts as
-        // the width-derived size that Font() draws.
-        if (resized.kind == "文字") resized.fontSize = Math.Max(8, Math.Min(200, (original.fontSize > 0 ? original.fontSize : Math.Max(12, original.width * 4 + 6) * 96 / 72) * Math.Min(sx, sy)));
+        // Text scales from the size Font() draws (an unset size follows the width) by the smaller
+        // axis factor and is clamped to 8–200.
+        if (resized.kind == "文字") using (Font font = original.Font()) resized.fontSize = Math.Max(8, Math.Min(200, font.Size * Math.Min(sx, sy)));
         if (resized.kind == "序号") resized.width = Math.Max(1, Math.Min(30, original.width * Math.Min(sx, sy)));
         return resized;
     }
