@@ -13,7 +13,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
-using SystemStream = System.IO.Stream;
 
 /// <summary>
 /// Entry point and shared state for the single per-session instance; Command and the pipe listener
@@ -163,7 +162,7 @@ internal static class PasteApp
             object stored = data.GetData(format);
             if (stored is Image image) return new Bitmap(image);
             if (stored is byte[] bytes) using (var memory = new MemoryStream(bytes)) using (var source = Image.FromStream(memory)) return new Bitmap(source);
-            if (stored is SystemStream stream)
+            if (stored is Stream stream)
             {
                 // The clipboard stream's position is restored afterwards so a later reader of the
                 // same data object still sees it unread.

@@ -5,10 +5,7 @@ using System.Diagnostics;
 using System.Windows.Forms;
 using System.Drawing;
 using Microsoft.Win32;
-using IoPath = System.IO.Path;
-using IoFile = System.IO.File;
-using IoDirectory = System.IO.Directory;
-using IoStream = System.IO.Stream;
+using System.IO;
 
 internal static class CapturePerformanceSelfTest {
     internal static void Run(string folder) {
@@ -52,7 +49,7 @@ internal static class CapturePerformanceSelfTest {
             }
         }
         // The report file in the given folder is overwritten on every run.
-        IoFile.WriteAllText(IoPath.Combine(folder, "annotation-repaint-benchmark.json"), "{\"syntheticOnly\":true,\"includesMoveAndFullCanvasPaint\":true,\"noDesktopOrInputInjection\":true,\"results\":[" + string.Join(",", results) + "]}");
+        File.WriteAllText(Path.Combine(folder, "annotation-repaint-benchmark.json"), "{\"syntheticOnly\":true,\"includesMoveAndFullCanvasPaint\":true,\"noDesktopOrInputInjection\":true,\"results\":[" + string.Join(",", results) + "]}");
     }
 }
 
@@ -131,9 +128,9 @@ internal sealed class CaptureChoiceButton : CaptureTextButton {
 }
 
 internal sealed class AppPreferences {
-    internal static readonly string ConfigPath = IoPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+    internal static readonly string ConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "VellatoDesktopCapture", "preferences.xml");
-    internal static string DefaultScreenshotDirectory { get { return IoPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "青尖截图"); } }
+    internal static string DefaultScreenshotDirectory { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "青尖截图"); } }
     internal bool MinimizeToTray = true;
     internal bool StartupNotice;
     internal string ScreenshotDirectory = DefaultScreenshotDirectory;
@@ -146,8 +143,8 @@ internal sealed class AppPreferences {
     internal static string Folder(string value) {
         // Only rooted, non-blank paths are accepted. Relative paths would depend on the current
         // directory.
-        if (string.IsNullOrWhiteSpace(value) || !IoPath.IsPathRooted(value)) throw new ArgumentException("请选择完整的截图文件夹路径。");
-        return IoPath.GetFullPath(value.Trim());
+        if (string.IsNullOrWhiteSpace(value) || !Path.IsPathRooted(value)) throw new ArgumentException("请选择完整的截图文件夹路径。");
+        return Path.GetFullPath(value.Trim());
     }
     internal static AppPreferences Load(string path) {
         try {
@@ -176,7 +173,7 @@ internal sealed class AppPreferences {
         root.SetAttribute("startupNotice", StartupNotice.ToString());
         root.SetAttribute("screenshotDirectory", folder);
         document.AppendChild(root);
-        IoDirectory.CreateDirectory(IoPath.GetDirectoryName(path));
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
         // The document is first written to a uniquely named sibling file. A failed write therefore
         // never truncates the existing preferences file.
         string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
@@ -184,14 +181,14 @@ internal sealed class AppPreferences {
             document.Save(temp);
             // Replace swaps the new file over an existing one. Move is used only when there is no
             // file yet.
-            if (IoFile.Exists(path)) IoFile.Replace(temp, path, null);
-            else IoFile.Move(temp, path);
-        } finally { if (IoFile.Exists(temp)) IoFile.Delete(temp); }
+            if (File.Exists(path)) File.Replace(temp, path, null);
+            else File.Move(temp, path);
+        } finally { if (File.Exists(temp)) File.Delete(temp); }
     }
     internal static void OpenScreenshots() {
         try {
             if (PasteApp.testing) throw new InvalidOperationException("Synthetic tests cannot open folders");
-            string folder = Current.ScreenshotDirectory; IoDirectory.CreateDirectory(folder);
+            string folder = Current.ScreenshotDirectory; Directory.CreateDirectory(folder);
             Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
         } catch (Exception ex) { MessageBox.Show("无法打开截图文件夹：" + ex.Message, "青尖截图"); }
     }
@@ -204,7 +201,7 @@ internal static class CaptureStartup {
     /// For an executable at C:\App\cap.exe this gives "C:\App\cap.exe" --tray. The quotes keep
     /// paths with spaces intact as a single argument.
     /// </summary>
-    internal static string Command(string executable) { return "\"" + IoPath.GetFullPath(executable) + "\" --tray"; }
+    internal static string Command(string executable) { return "\"" + Path.GetFullPath(executable) + "\" --tray"; }
     internal static bool Matches(string value, string executable) {
         // A missing value counts as an empty string. Surrounding whitespace and letter case are
         // ignored, so an entry differing only in path casing still matches.
@@ -284,7 +281,7 @@ internal sealed class AppSettingsWindow : Form {
         pathRow.Controls.Add(ActionButton("打开", delegate {
             // The path is validated and created before the folder is opened, the same way Apply
             // does it.
-            string path = AppPreferences.Folder(folder.Text); IoDirectory.CreateDirectory(path);
+            string path = AppPreferences.Folder(folder.Text); Directory.CreateDirectory(path);
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
         }, 68));
         layout.Controls.Add(pathRow);
@@ -331,14 +328,14 @@ internal sealed class AppSettingsWindow : Form {
     private void Apply() {
         // Any exception from here on reaches the ActionButton handler, so the window stays open
         // and the message appears in the status label. Nothing is saved.
-        string path = AppPreferences.Folder(folder.Text); IoDirectory.CreateDirectory(path);
+        string path = AppPreferences.Folder(folder.Text); Directory.CreateDirectory(path);
         // The probe name is unique per attempt. CreateNew fails if the file already exists, so an
         // existing user file is never overwritten or deleted by this check.
-        string probe = IoPath.Combine(path, ".vellato-write-test-" + Guid.NewGuid().ToString("N"));
+        string probe = Path.Combine(path, ".vellato-write-test-" + Guid.NewGuid().ToString("N"));
         // Writing one byte proves the folder accepts writes. Creating the folder alone does not.
         // The finally block removes the probe whether or not the write succeeded.
-        try { using (IoStream output = new System.IO.FileStream(probe, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None)) output.WriteByte(0); }
-        finally { if (IoFile.Exists(probe)) IoFile.Delete(probe); }
+        try { using (Stream output = new System.IO.FileStream(probe, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None)) output.WriteByte(0); }
+        finally { if (File.Exists(probe)) File.Delete(probe); }
         var next = new AppPreferences { MinimizeToTray = minimize.Checked, StartupNotice = notice.Checked, ScreenshotDirectory = path };
         // The preferences file is saved only after the folder check passes. A failed save rolls
         // the startup entry back inside CaptureStartup.Apply.
