@@ -63,9 +63,9 @@ internal static class AnnotationRenderer
                 if (mark.kind == "马赛克") raw.Inflate(2f, 2f);
                 // Floors and ceils outward so partly covered pixels are included, then clips to
                 // the visible canvas.
-                Rectangle target2 = Rectangle.Intersect(bounds, Rectangle.FromLTRB((int)Math.Floor(raw.Left), (int)Math.Floor(raw.Top), (int)Math.Ceiling(raw.Right), (int)Math.Ceiling(raw.Bottom)));
-                if (target2.Width <= 0 || target2.Height <= 0) continue;
-                Rectangle local = new Rectangle(target2.X - bounds.X, target2.Y - bounds.Y, target2.Width, target2.Height);
+                Rectangle covered = Rectangle.Intersect(bounds, Rectangle.FromLTRB((int)Math.Floor(raw.Left), (int)Math.Floor(raw.Top), (int)Math.Ceiling(raw.Right), (int)Math.Ceiling(raw.Bottom)));
+                if (covered.Width <= 0 || covered.Height <= 0) continue;
+                Rectangle local = new Rectangle(covered.X - bounds.X, covered.Y - bounds.Y, covered.Width, covered.Height);
                 // Cell size is at least 8 pixels; for example width 3 gives 12-pixel cells.
                 int cell = Math.Max(8, (int)mark.width * 4);
                 if (mark.kind == "马赛克")

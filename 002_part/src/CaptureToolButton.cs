@@ -31,21 +31,21 @@ internal sealed class CaptureToolButton : Button
     {
         var g = e.Graphics; Color normal = Dark ? Color.FromArgb(29, 30, 37) : Color.White; g.Clear(normal);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        // The local enabled means highlighted: any BackColor other than white in the light theme.
-        // It is separate from the Enabled property, which only greys the icon. "完成" is always
-        // drawn as the filled primary button.
-        bool enabled = !Dark && BackColor.ToArgb() != Color.White.ToArgb(), primary = action == "完成";
+        // Highlighted means any BackColor other than white in the light theme. It is separate from
+        // the Enabled property, which only greys the icon. "完成" is always drawn as the filled
+        // primary button.
+        bool highlighted = !Dark && BackColor.ToArgb() != Color.White.ToArgb(), primary = action == "完成";
         var fill = Color.FromArgb(38, 139, 230);
         var background = primary
             ? (pressed ? Color.FromArgb(26, 102, 174) : (hovered ? Color.FromArgb(33, 122, 206) : fill))
-            : (enabled ? Color.FromArgb(219, 238, 255) : (hovered ? (Dark ? Color.FromArgb(54, 56, 68) : Color.FromArgb(239, 243, 248)) : normal));
+            : (highlighted ? Color.FromArgb(219, 238, 255) : (hovered ? (Dark ? Color.FromArgb(54, 56, 68) : Color.FromArgb(239, 243, 248)) : normal));
         // Hovering "取消" overrides every other background with a light red tint.
         if (action == "取消" && hovered) background = Color.FromArgb(255, 238, 242);
         using (var chip = CaptureAppearance.Rounded(new RectangleF(1, 2, Width - 2, Height - 4), 3F))
         {
             using (var fillBrush = new SolidBrush(background)) g.FillPath(fillBrush, chip);
             // Only highlighted non-primary buttons get a border.
-            if (enabled && !primary) using (var border = new Pen(Color.FromArgb(161, 205, 245), 1)) g.DrawPath(border, chip);
+            if (highlighted && !primary) using (var border = new Pen(Color.FromArgb(161, 205, 245), 1)) g.DrawPath(border, chip);
         }
         // Icons are drawn on a 24-unit grid scaled to 20 pixels and centred: a 28 by 30 button
         // shifts by (4, 5) and scales by about 0.833.
@@ -53,7 +53,7 @@ internal sealed class CaptureToolButton : Button
         Color iconColor = !Enabled ? Color.Gray :
             (primary ? Color.White :
             (action == "取消" && hovered ? Color.FromArgb(213, 67, 89) :
-            (enabled ? fill : (Dark ? Color.FromArgb(223, 225, 235) : ForeColor))));
+            (highlighted ? fill : (Dark ? Color.FromArgb(223, 225, 235) : ForeColor))));
         using (var icon = new Pen(iconColor, 1.65F))
         {
             icon.StartCap = icon.EndCap = LineCap.Round; icon.LineJoin = LineJoin.Round;

@@ -17,7 +17,7 @@ internal class Host : Form {
     private readonly ShortcutEditLease editLease = new ShortcutEditLease(() => DateTime.UtcNow);
     private ShortcutRegistration registered;
     private ShortcutSettings settings = ShortcutSettings.Load(ShortcutSettings.ConfigPath);
-    private bool shot, stick, configuring, resourcesReleased;
+    private bool captureActive, pinActive, configuring, resourcesReleased;
     private readonly HashSet<int> extraKeys = new HashSet<int>();
     internal static bool Constructed;
     [DllImport("user32.dll")] private static extern bool RegisterHotKey(IntPtr window, int id, uint modifiers, uint key);
@@ -35,10 +35,10 @@ internal class Host : Form {
             if (configuring || editLease.Active || registered == null) return;
             // The "all enabled" balloon is shown only on the tick where the last missing shortcut
             // comes back, not on every tick.
-            bool wasReady = shot && stick && ExtrasReady;
+            bool wasReady = captureActive && pinActive && ExtrasReady;
             registered.Retry(settings); RetryExtras();
-            shot = registered.Capture; stick = registered.Pin; UpdateLabels();
-            if (!wasReady && shot && stick && ExtrasReady) Notify("全部截图快捷键已启用。");
+            captureActive = registered.Capture; pinActive = registered.Pin; UpdateLabels();
+            if (!wasReady && captureActive && pinActive && ExtrasReady) Notify("全部截图快捷键已启用。");
         };
         tray = new NotifyIcon {
             Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath) ?? (Icon)SystemIcons.Application.Clone(),
@@ -72,7 +72,7 @@ internal class Host : Form {
     /// </summary>
     protected override void SetVisibleCore(bool value) { base.SetVisibleCore(false); }
 
-    private void ReleaseKeys() { if (registered != null) registered.Release(); ReleaseExtras(); shot = stick = false; }
+    private void ReleaseKeys() { if (registered != null) registered.Release(); ReleaseExtras(); captureActive = pinActive = false; }
     /// <summary>
     /// Capture and pin go through ShortcutRegistration with native ids 1 and 2; the remaining
     /// definitions are extras registered directly on this handle. Returns true only when every
@@ -86,15 +86,15 @@ internal class Host : Form {
         // Extras are released before retrying so each one is registered with the current settings
         // rather than a stale key.
         ReleaseExtras(); RetryExtras();
-        shot = registered.Capture; stick = registered.Pin; UpdateLabels(); return ok && ExtrasReady;
+        captureActive = registered.Capture; pinActive = registered.Pin; UpdateLabels(); return ok && ExtrasReady;
     }
     private void UpdateLabels() {
-        captureItem.Text = "框选截图 · " + ShortcutSettings.Label(settings.Capture) + (shot ? "" : "（快捷键未启用）");
-        pinItem.Text = "剪贴板贴图 · " + ShortcutSettings.Label(settings.Pin) + (stick ? "" : "（快捷键未启用）");
-        statusItem.Text = shot && stick && ExtrasReady ? "全局快捷键已启用" : "快捷键被占用：释放后自动启用，或更换快捷键";
+        captureItem.Text = "框选截图 · " + ShortcutSettings.Label(settings.Capture) + (captureActive ? "" : "（快捷键未启用）");
+        pinItem.Text = "剪贴板贴图 · " + ShortcutSettings.Label(settings.Pin) + (pinActive ? "" : "（快捷键未启用）");
+        statusItem.Text = captureActive && pinActive && ExtrasReady ? "全局快捷键已启用" : "快捷键被占用：释放后自动启用，或更换快捷键";
         tray.Text = "青尖截图 · " + ShortcutSettings.Label(settings.Capture) + " / " + ShortcutSettings.Label(settings.Pin);
         // The retry timer runs only while something is unregistered and the dialog is closed.
-        retryKeys.Enabled = !configuring && (!shot || !stick || !ExtrasReady);
+        retryKeys.Enabled = !configuring && (!captureActive || !pinActive || !ExtrasReady);
     }
     /// <summary>
     /// Mono ticks Forms timers (recording frames, key retries) only once the main form has loaded,
@@ -116,10 +116,10 @@ internal class Host : Form {
     internal void NotifyStartup() {
         // A silent start happens only when both main keys are held and the startup notice is
         // turned off.
-        if (shot && stick && !AppPreferences.Current.StartupNotice) return;
-        Notify(shot && stick
+        if (captureActive && pinActive && !AppPreferences.Current.StartupNotice) return;
+        Notify(captureActive && pinActive
             ? ShortcutSettings.Label(settings.Capture) + " 截图 · " + ShortcutSettings.Label(settings.Pin) + " 贴图 · 右键托盘查看操作"
-            : "未启用的快捷键：" + (!shot ? ShortcutSettings.Label(settings.Capture) + " " : "") + (!stick ? ShortcutSettings.Label(settings.Pin) : "") + "。请在托盘中更换快捷键；也可直接使用托盘菜单。");
+            : "未启用的快捷键：" + (!captureActive ? ShortcutSettings.Label(settings.Capture) + " " : "") + (!pinActive ? ShortcutSettings.Label(settings.Pin) : "") + "。请在托盘中更换快捷键；也可直接使用托盘菜单。");
     }
     private void RequestExit() {
         int work = 0;
@@ -131,8 +131,8 @@ internal class Host : Form {
         if (work > 0) { Notify("请先保存并关闭截图、贴图或录屏，再退出。当前内容已保留。"); return; }
         Application.Exit();
     }
-    internal string CaptureShortcut { get { return ShortcutSettings.Label(settings.Capture) + (shot ? "" : "（已被占用）"); } }
-    internal string PinShortcut { get { return ShortcutSettings.Label(settings.Pin) + (stick ? "" : "（已被占用）"); } }
+    internal string CaptureShortcut { get { return ShortcutSettings.Label(settings.Capture) + (captureActive ? "" : "（已被占用）"); } }
+    internal string PinShortcut { get { return ShortcutSettings.Label(settings.Pin) + (pinActive ? "" : "（已被占用）"); } }
     internal string LastNotice { get; private set; }
     internal void Notify(string text) {
         LastNotice = text;
@@ -216,7 +216,7 @@ internal class Host : Form {
                 extraKeys.Add(def.NativeId);
         }
     }
-    private bool Active(int id) { return id == 2 ? stick : id == 1 ? shot : extraKeys.Contains(id); }
+    private bool Active(int id) { return id == 2 ? pinActive : id == 1 ? captureActive : extraKeys.Contains(id); }
     private void RunExtra(int id) {
         foreach (var def in ShortcutSettings.Definitions) {
             if (def.NativeId != id) continue;
@@ -310,8 +310,8 @@ internal sealed class ShortcutDefinition {
     internal readonly int NativeId;
     internal readonly string Id, Name, Action;
     internal readonly Keys Default;
-    internal ShortcutDefinition(int key, string id, string name, string action, Keys value) {
-        NativeId = key; Id = id; Name = name; Action = action; Default = value;
+    internal ShortcutDefinition(int nativeId, string id, string name, string action, Keys value) {
+        NativeId = nativeId; Id = id; Name = name; Action = action; Default = value;
     }
 }
 /// <summary>Small local fallback editor. The Chrome panel shares the same owner-checked native lease.</summary>

@@ -34,8 +34,8 @@ internal static class RecognitionSelfTest
             reply.SetResult("late"); Await(running);
             // Once OCR completes, reading Width on a disposed Bitmap throws ArgumentException,
             // which is the outcome the test expects here.
-            bool stillValid=false; try{ GC.KeepAlive(workerImage.Width);}catch(ArgumentException){ stillValid=true;}
-            check(stillValid,"Completed OCR releases its independent copied image");
+            bool released=false; try{ GC.KeepAlive(workerImage.Width);}catch(ArgumentException){ released=true;}
+            check(released,"Completed OCR releases its independent copied image");
         }
         using(var window=new RecognitionWindow(new Bitmap(80,60),"查看",
             (image,languages,token)=>{var failed=new TaskCompletionSource<string>();

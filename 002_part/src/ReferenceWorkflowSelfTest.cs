@@ -163,14 +163,13 @@ static class ReferenceWorkflowSelfTest {
         foreach (var target in new[] { new PointF(102, 100), new PointF(98, 100), new PointF(100, 102), new PointF(100, 98), new PointF(102, 102), new PointF(98, 98) }) {
             var points = new List<PointF> { new PointF(100, 100), target };
             var head = ArrowGeometry.Head(points, 30);
-            // length is the squared segment length, not the distance. A head point lies within the
-            // segment exactly when its dot product with (dx,dy) falls between 0 and that squared
-            // length, with 0.001 of float tolerance.
-            float dx = target.X - 100, dy = target.Y - 100, length = dx * dx + dy * dy;
+            // A head point lies within the segment exactly when its dot product with (dx,dy) falls
+            // between 0 and the squared segment length, with 0.001 of float tolerance.
+            float dx = target.X - 100, dy = target.Y - 100, squaredLength = dx * dx + dy * dy;
             check(head.Length == 3 && head[0] == target, "Short arrow head ends at the pointer in every direction");
             foreach (var point in head) {
                 float projection = (point.X - 100) * dx + (point.Y - 100) * dy;
-                check(projection >= -0.001f && projection <= length + 0.001f, "Short arrowhead stays within its final segment rather than reversing or extending past it");
+                check(projection >= -0.001f && projection <= squaredLength + 0.001f, "Short arrowhead stays within its final segment rather than reversing or extending past it");
             }
         }
         using (var window = new CaptureWindow(Sample(), new Rectangle(0, 0, 1000, 700))) {
