@@ -485,8 +485,7 @@ internal sealed class RecordingWindow : Form
                 lastFrameIndex++;
                 lastFrame = frame;
             }
-            TimeSpan elapsed = clock.Elapsed;
-            string text = elapsed.ToString("mm\\:ss");
+            string text = clock.Elapsed.ToString("mm\\:ss");
             status.Text = "正在录制 " + text + " · " + (writer.Bytes / 1048576.0).ToString("0.0") + " MB\n画面区域 " + region.Width + " × " + region.Height + " · 不含声音";
             if (tray != null)
             {
@@ -637,8 +636,7 @@ internal sealed class RecordingWindow : Form
         // stop.
         if (message.Msg == 786)
         {
-            IntPtr which = message.WParam;
-            if (which.ToInt32() == 31)
+            if (message.WParam.ToInt32() == 31)
             {
                 Toggle();
             }
